@@ -17,6 +17,7 @@ public class DiscoveryTests {
 		Assert.Null(_3CXFind.Locate());
 
 		using ( UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Any, 48080)) ) {
+			peer.Client.ReceiveTimeout = 10000;
 			Task answer = Task.Run(() => {
 				IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
 				Assert.Equal("HELLO3CX", Encoding.ASCII.GetString(peer.Receive(ref sender)));
