@@ -25,7 +25,13 @@ namespace _3cx_install {
 			udp_client_recv.BeginReceive(new AsyncCallback(UDP.ReceiveCallback), urc);
 
 			UdpClient udp_client_send = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
-			await udp_client_send.SendAsync(Encoding.ASCII.GetBytes(command), command.Length, new IPEndPoint(IPAddress.Parse(ipAddress), 48080));
+			try {
+				await udp_client_send.SendAsync(Encoding.ASCII.GetBytes(command), command.Length, new IPEndPoint(IPAddress.Parse(ipAddress), 48080));
+			} catch {
+				udp_client_recv.Close();
+				udp_client_send.Close();
+				return null;
+			}
 
 			if ( commandProgress != null ) {
 				commandProgress.IsIndeterminate = false;

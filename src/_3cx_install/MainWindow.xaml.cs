@@ -47,9 +47,13 @@ namespace _3cx_install {
 				return;
 			}
 
-			SshCommand command = client.CreateCommand("bash -c \"$(wget -O - https://valneza.example/api/settings/Get3CXInstall?installKey=" + Uri.EscapeDataString(installKey.Text.Trim()) + ")\"");
+			SshCommand command = client.CreateCommand("bash -c \"$(wget -O - https://valneza.example/api/settings/Get3CXInstall?installKey=" + Uri.EscapeDataString(installKey.Text.Trim()) + " || echo exit 1)\"");
 			try {
 				command.Execute().Trim();
+				if ( command.ExitStatus != 0 ) {
+					MessageBox.Show("Installation error " + command.Error, "Error");
+					return;
+				}
 				MessageBox.Show("Installation successful", "Success");
 
 				InstallGrid.IsEnabled = false;
@@ -63,6 +67,10 @@ namespace _3cx_install {
 			SshCommand command = client.CreateCommand("valneza-3cx -u");
 			try {
 				command.Execute().Trim();
+				if ( command.ExitStatus != 0 ) {
+					MessageBox.Show("Uninstall error " + command.Error, "Error");
+					return;
+				}
 				MessageBox.Show("Uninstallation successful", "Success");
 
 				UninstallGrid.IsEnabled = false;
@@ -82,6 +90,7 @@ namespace _3cx_install {
 				return;
 			}
 
+			client?.Dispose();
 			client = new SshClient(ipAddresses.Text, "root", rootPassword.Password);
 			client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
 
@@ -105,7 +114,7 @@ namespace _3cx_install {
 		}
 
 		private async void startDiagButton_Click(object sender, RoutedEventArgs e) {
-			startDiag.IsEnabled = false;
+			diagnosticType.IsEnabled = startDiag.IsEnabled = false;
 
 			switch ( diagnosticType.SelectedValue.ToString().ToUpper() ) {
 				case "PING": {
@@ -163,7 +172,7 @@ namespace _3cx_install {
 				}
 			}
 
-			startDiag.IsEnabled = true;
+			diagnosticType.IsEnabled = startDiag.IsEnabled = true;
 		}
 
 		Diagnostics.CommandResponse ParsePingResponse(string commandReponseString) {
@@ -177,7 +186,7 @@ namespace _3cx_install {
 				return Diagnostics.CommandResponse.ExecError;
 			}
 
-			string[] fields = (from l in resultFields where l.Trim().ToLower().Contains("transmitted") select l).ToArray()[0].Split(',');
+			string[] fields = (from l in resultFields where l.Trim().ToLower().Contains("transmitted") select l).FirstOrDefault()?.Split(',') ?? new string[0];
 			if ( fields.Length != 4 ) {
 				return Diagnostics.CommandResponse.ExecError;
 			}

@@ -63,8 +63,10 @@ namespace _3cx_install {
 			}
 
 			List<_3CXInstance > ret = null;
-			if ( instances.Count > 0 ) {
-				ret = new List<_3CXInstance>(instances);
+			lock ( instances ) {
+				if ( instances.Count > 0 ) {
+					ret = new List<_3CXInstance>(instances);
+				}
 			}
 
 			return ret;
@@ -84,7 +86,9 @@ namespace _3cx_install {
 
 				if ( returnData.Length > "HELLOBACK".Length && returnData.Contains(',') ) {
 					List<string> values = returnData.Split(',').Skip(1).ToList<string>();
-					instances.Add(new _3CXInstance(values) { IPAddress = ipEndpoint.Address.ToString() });
+					lock ( instances ) {
+						instances.Add(new _3CXInstance(values) { IPAddress = ipEndpoint.Address.ToString() });
+					}
 				}
 
 				UDP.UdpRecvContext urc = new UDP.UdpRecvContext();
