@@ -44,8 +44,7 @@ namespace _3cx_install {
 
 				if ( commandProgress != null ) {
 					commandProgress.Dispatcher.Invoke(new Func<double>(() => {
-						ProgressBar pb = commandProgress;
-						return pb.Value -= 100;
+						return commandProgress.Value -= 100;
 					}), System.Windows.Threading.DispatcherPriority.Background);
 				}
 			}

@@ -20,7 +20,7 @@ namespace _3cx_install {
 
 			UninstallGrid.IsEnabled = InstallGrid.IsEnabled = false;
 
-			List<_3cx_install._3CXInstance> instances = _3cx_install._3CXFind.Locate();
+			List<_3CXInstance> instances = _3CXFind.Locate();
 			if ( instances != null ) {
 				ipAddresses.ItemsSource = from i in instances select i.IPAddress;
 				ipAddresses.SelectedIndex = 0;
@@ -104,9 +104,9 @@ namespace _3cx_install {
 				UninstallGrid.IsEnabled = installed;
 				InstallGrid.IsEnabled = !installed;
 				DiagnosticsGrid.IsEnabled = true;
-			} catch ( Renci.SshNet.Common.SshOperationTimeoutException ) {
+			} catch ( SshOperationTimeoutException ) {
 				MessageBox.Show("Timeout error connecting to " + ipAddresses.Text, "Error");
-			} catch ( Renci.SshNet.Common.SshAuthenticationException ) {
+			} catch ( SshAuthenticationException ) {
 				MessageBox.Show("Invalid root password", "Error");
 			} catch ( Exception err ) {
 				MessageBox.Show("An error occurred trying to connect to your 3CX instance:" + err.ToString(), "Error");

@@ -85,7 +85,7 @@ namespace _3cx_install {
 				string returnData = Encoding.ASCII.GetString(receiveBytes);
 
 				if ( returnData.Length > "HELLOBACK".Length && returnData.Contains(',') ) {
-					List<string> values = returnData.Split(',').Skip(1).ToList<string>();
+					List<string> values = returnData.Split(',').Skip(1).ToList();
 					lock ( instances ) {
 						instances.Add(new _3CXInstance(values) { IPAddress = ipEndpoint.Address.ToString() });
 					}
