@@ -175,13 +175,13 @@ namespace _3cx_install {
 			diagnosticType.IsEnabled = startDiag.IsEnabled = true;
 		}
 
-		Diagnostics.CommandResponse ParsePingResponse(string commandReponseString) {
-			if ( string.IsNullOrEmpty(commandReponseString) ) {
+		Diagnostics.CommandResponse ParsePingResponse(string commandResponseString) {
+			if ( string.IsNullOrEmpty(commandResponseString) ) {
 				return Diagnostics.CommandResponse.Timeout;
 			}
 
 			// Fields: transmitted, received, packet loss, time
-			string[] resultFields = commandReponseString.Trim().Split('\n');
+			string[] resultFields = commandResponseString.Trim().Split('\n');
 			if ( resultFields.Length < 2 ) {
 				return Diagnostics.CommandResponse.ExecError;
 			}
@@ -198,12 +198,12 @@ namespace _3cx_install {
 			return Diagnostics.CommandResponse.Ok;
 		}
 
-		Diagnostics.CommandResponse ParseSFTPResponse(string commandReponseString) {
-			if ( string.IsNullOrEmpty(commandReponseString) ) {
+		Diagnostics.CommandResponse ParseSFTPResponse(string commandResponseString) {
+			if ( string.IsNullOrEmpty(commandResponseString) ) {
 				return Diagnostics.CommandResponse.Timeout;
 			}
 
-			string[] resultFields = commandReponseString.Trim().Split('\n');
+			string[] resultFields = commandResponseString.Trim().Split('\n');
 			if ( resultFields.Length < 1 ) {
 				return Diagnostics.CommandResponse.ExecError;
 			}
